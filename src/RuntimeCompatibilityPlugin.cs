@@ -242,8 +242,8 @@ namespace LethalQuantitiesFixed
                 return null;
             }
 
-            // Every parameterless-to-many TryGet overload is tried in turn. The first one with a
-            // by-ref parameter that returns true supplies the resolved object.
+            // Every TryGet overload is tried in turn, with null for each argument. The first one
+            // with a by-ref parameter that returns true supplies the resolved object.
             MethodInfo[] methods = networkReference.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (MethodInfo method in methods)
             {
@@ -260,11 +260,6 @@ namespace LethalQuantitiesFixed
                     if (parameters[index].ParameterType.IsByRef)
                     {
                         outputIndex = index;
-                        arguments[index] = null;
-                    }
-                    else
-                    {
-                        arguments[index] = null;
                     }
                 }
 
